@@ -5,5 +5,5 @@ public interface ILicenseSecretStore
     /// Returns null when nothing is stored under that name.
     /// </summary>
     string? Read(string name);
-    void Write(string name, string value);
+    void Write(string name, string? value);
 }

@@ -18,6 +18,7 @@ namespace Dravonix.Licencias.Cliente;
 /// La explicación, <b>por clave y parámetro</b>: cada programa la traduce a su
 /// idioma por dentro.
 /// </param>
+/// <param name="KeySuffix">Sufijo que identifica la llave sin mostrarla entera.</param>
 public sealed record LicenseState(
     LicenseStatus Status,
     LicensePayload? Payload = null,
@@ -25,7 +26,8 @@ public sealed record LicenseState(
     bool IsTrial = false,
     int MaxActivations = 0,
     int ActiveDevices = 0,
-    LicenseText? Text = null)
+    LicenseText? Text = null,
+    string KeySuffix = "")
 {
     /// <summary>El valor de partida: aún no se ha comprobado nada.</summary>
     public static LicenseState None { get; } = new(LicenseStatus.NotActivated);

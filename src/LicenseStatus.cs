@@ -1,5 +1,5 @@
 namespace Dravonix.Licencias.Cliente;
-public enum LicenseStatus { NotActivated, Valid, Trial, RequiresRevalidation, RevalidationOverdue, Expired, Revoked, Invalid }
+public enum LicenseStatus { NotActivated, Active, Trial, RequiresRevalidation, RevalidationOverdue, Expired, Revoked, Invalid }
 /// <summary>
 /// TokenProblem.None means no problem was found; every other member names one specific failure.
 /// </summary>
