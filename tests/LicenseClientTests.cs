@@ -9,13 +9,13 @@ public class LicenseClientTests
     private static readonly ValidateRequest Request = new() { Clave = "ABCD-1234", HuellaEquipo = new PortableMachineFingerprint().Compute() };
 
     private static LicenseClient Client(Handler handler, TimeSpan? timeout = null) =>
-        new(new LicenseOptions { SoftwareCode = "PRUEBAS", BaseAddress = new Uri("http://localhost/api/v1/licencias/") }, new HttpClient(handler) { Timeout = timeout ?? TimeSpan.FromSeconds(20) });
+        new(Setup.Options, new HttpClient(handler) { Timeout = timeout ?? TimeSpan.FromSeconds(20) });
 
     [Fact]
     public async Task WithNoBaseAddress_IsOfflineWithoutACall()
     {
         var handler = Handler.Unreachable();
-        var client = new LicenseClient(new LicenseOptions { SoftwareCode = "PRUEBAS", BaseAddress = null! }, new HttpClient(handler));
+        var client = new LicenseClient(Setup.Options with { BaseAddress = null! }, new HttpClient(handler));
 
         var outcome = await client.ValidateAsync(Request);
 

@@ -26,7 +26,7 @@ public class RulesTests
     public void Guard_WarnsOnlyForATrialAtOrUnderWarnDaysLeft()
     {
         var now = DateTimeOffset.UtcNow;
-        var options = new LicenseOptions { SoftwareCode = "PRUEBAS", WarnDaysLeft = 5 };
+        var options = Setup.Options with { WarnDaysLeft = 5 };
         LicenseState In(LicenseStatus status, int days) => new(status, new LicensePayload { Exp = now.AddDays(days) });
 
         Assert.True(LicenseGuard.ShouldWarn(In(LicenseStatus.Trial, 5), now, options));
@@ -44,9 +44,7 @@ public class RulesTests
     [InlineData("e30.a*b", TokenProblem.Malformed)]
     public void Verify_RejectsMissingAndMalformedTokens(string? token, TokenProblem expected)
     {
-        var options = new LicenseOptions { SoftwareCode = "PRUEBAS" };
-
-        Assert.Equal((expected, null), LicenseToken.Verify(token, "huella", DateTimeOffset.UtcNow, options));
+        Assert.Equal((expected, null), LicenseToken.Verify(token, "huella", DateTimeOffset.UtcNow, Setup.Options));
     }
 
     [Fact]
@@ -58,7 +56,7 @@ public class RulesTests
         Assert.Equal(json, Encoding.UTF8.GetString(LicenseToken.FromBase64Url(token[..token.IndexOf('.')])));
         Assert.Equal(new byte[64], LicenseToken.FromBase64Url(token[(token.IndexOf('.') + 1)..]));
         Assert.Equal((TokenProblem.BadSignature, null),
-            LicenseToken.Verify(token, "huella", DateTimeOffset.UtcNow, new LicenseOptions { SoftwareCode = "PRUEBAS" }));
+            LicenseToken.Verify(token, "huella", DateTimeOffset.UtcNow, Setup.Options));
     }
 
     // J9: fingerprint.

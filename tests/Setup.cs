@@ -40,7 +40,7 @@ public sealed class Setup : IDisposable
         Manager = new LicenseManager(Options, Store, new LicenseClient(Options, new HttpClient(Handler)), new PortableMachineFingerprint());
     }
 
-    public LicenseOptions Options { get; } = new()
+    public static LicenseOptions Options { get; } = new()
     {
         SoftwareCode = "PRUEBAS",
         BaseAddress = new Uri("http://localhost/api/v1/licencias/"),
