@@ -3,7 +3,7 @@ using Dravonix.Licencias.Cliente.Dtos;
 
 namespace Dravonix.Licencias.Cliente.Tests;
 
-// J6: the client's outcomes.
+// The client's outcomes.
 public class LicenseClientTests
 {
     private static readonly ValidateRequest Request = new() { Clave = "ABCD-1234", HuellaEquipo = new PortableMachineFingerprint().Compute() };

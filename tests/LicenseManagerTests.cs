@@ -4,7 +4,7 @@ namespace Dravonix.Licencias.Cliente.Tests;
 
 public class LicenseManagerTests
 {
-    // J1: resolve at start.
+    // Resolve at start.
     [Fact]
     public void Resolve_WithNoFile_IsNotActivatedAndTheGuardSaysWhy()
     {
@@ -56,7 +56,7 @@ public class LicenseManagerTests
         Assert.True(setup.Store.Load().HighWaterMarkUtc < later);
     }
 
-    // J2: trial.
+    // Trial.
     [Fact]
     public async Task StartTrial_PostsToPruebaAndARefusalStoresNothing()
     {
@@ -79,7 +79,7 @@ public class LicenseManagerTests
         Assert.Equal(string.Empty, setup.Store.ReadKey());
     }
 
-    // J3: activate.
+    // Activate.
     [Theory]
     [InlineData(4, LicenseStatus.Revoked)]
     [InlineData(3, LicenseStatus.Expired)]
@@ -99,7 +99,7 @@ public class LicenseManagerTests
         Assert.Equal(string.Empty, setup.Store.ReadKey());
     }
 
-    // J4: revalidate.
+    // Revalidate.
     [Fact]
     public async Task Revalidate_WithNoStoredKey_SendsNothing()
     {
@@ -140,7 +140,7 @@ public class LicenseManagerTests
         Assert.False(setup.Manager.ShouldRevalidate(new LicenseState(LicenseStatus.Active, new LicensePayload())));
     }
 
-    // J5: release.
+    // Release.
     [Fact]
     public async Task Release_WithNoKey_ClearsWithoutACall()
     {

@@ -4,7 +4,7 @@ namespace Dravonix.Licencias.Cliente.Tests;
 
 public class RulesTests
 {
-    // J7: the guard.
+    // The guard.
     [Theory]
     [InlineData(LicenseStatus.Active, true, null)]
     [InlineData(LicenseStatus.Trial, true, null)]
@@ -35,7 +35,7 @@ public class RulesTests
         Assert.False(LicenseGuard.ShouldWarn(new LicenseState(LicenseStatus.Trial), now, options));
     }
 
-    // J8: token checks.
+    // Token checks.
     [Theory]
     [InlineData(null, TokenProblem.Missing)]
     [InlineData("  ", TokenProblem.Missing)]
@@ -59,7 +59,7 @@ public class RulesTests
             LicenseToken.Verify(token, "huella", DateTimeOffset.UtcNow, Setup.Options));
     }
 
-    // J9: fingerprint.
+    // Fingerprint.
     [Fact]
     public void Fingerprint_IgnoresBlankPartsSpacesAndCase()
     {
@@ -76,7 +76,7 @@ public class RulesTests
         Assert.Equal(portable.Compute(), new PortableMachineFingerprint().Compute());
     }
 
-    // J10: store.
+    // Store.
     [Fact]
     public void Store_KeepsEveryFieldUnderItsWireNameAndTheKeyApart()
     {
@@ -102,7 +102,7 @@ public class RulesTests
         Assert.Equal(string.Empty, setup.Store.ReadKey());
     }
 
-    // J11: LicenseText.Fill.
+    // LicenseText.Fill.
     [Fact]
     public void Text_FillsTheArgumentAndLeavesATemplateWithoutOneAlone()
     {
