@@ -147,6 +147,6 @@ public sealed record ApiProblem
     /// </summary>
     public string Message() =>
         string.IsNullOrWhiteSpace(Detail)
-            ? (string.IsNullOrWhiteSpace(Title) ? string.Empty : Title!)
-            : Detail!;
+            ? (string.IsNullOrWhiteSpace(Title) ? string.Empty : Title)
+            : Detail;
 }
